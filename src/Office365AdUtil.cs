@@ -70,13 +70,13 @@ namespace Office365AdUtil
 			string[] lines = System.IO.File.ReadAllLines(cacheFile);
 			if (lines.Length > 0)
 			{
-				// Line 1 title
+				// Line 0 title, the rows from line 1
 				this.Text = lines[0];
 
 				// Each cached row holds path, class, OU, cn, description, samAccountName,
 				// userPrincipalName, mail, targetAddress, homeMDB and proxies, each followed by a
 				// tab. That gives 12 fields, the last one empty.
-				for (int i = 2; i < lines.Length; i++)
+				for (int i = 1; i < lines.Length; i++)
 				{
 					string line = lines[i];
 					string[] columns = line.Split('\t');
