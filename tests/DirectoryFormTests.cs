@@ -31,7 +31,7 @@ namespace Office365AdUtil.Tests
 		public void Dispose()
 		{
 			if (form != null)
-				form.Dispose();
+				Ui.Run(form.Dispose);
 			Directory.Delete(temp, true);
 		}
 
@@ -70,86 +70,104 @@ namespace Office365AdUtil.Tests
 		[Fact]
 		public void NoCache_SearchListsSeededPersonsAndGroupAndWritesCache()
 		{
-			OpenAndWaitForSearch();
+			Ui.Run(() =>
+			{
+				OpenAndWaitForSearch();
 
-			Assert.Equal("4 items found.", Status);
-			Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
-			Assert.Equal(Root, form.Text);
-			ListViewItem alice = List.Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "Alice Adams");
-			Assert.Equal("ldap://localhost:3389/cn=Alice Adams,ou=Staff,dc=example,dc=com", alice.Tag);
-			string[] cache = File.ReadAllLines(CacheFile);
-			Assert.Equal(Root, cache[0]);
-			Assert.Equal(5, cache.Length);
+				Assert.Equal("4 items found.", Status);
+				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+				Assert.Equal(Root, form.Text);
+				ListViewItem alice = List.Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "Alice Adams");
+				Assert.Equal("ldap://localhost:3389/cn=Alice Adams,ou=Staff,dc=example,dc=com", alice.Tag);
+				string[] cache = File.ReadAllLines(CacheFile);
+				Assert.Equal(Root, cache[0]);
+				Assert.Equal(5, cache.Length);
+			});
 		}
 
 		[Fact]
 		public void FreshCache_IsShownWithoutSearch_UntilRefresh()
 		{
-			WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
-			form = new DirectoryForm();
-			Assert.Equal(new[] { "user||Cached||cached|cached@example.com||||" }, Rows());
-			Assert.Equal("1 items, cached 0 minutes ago.", Status);
+			Ui.Run(() =>
+			{
+				WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
+				form = new DirectoryForm();
+				Assert.Equal(new[] { "user||Cached||cached|cached@example.com||||" }, Rows());
+				Assert.Equal("1 items, cached 0 minutes ago.", Status);
 
-			Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel1"));
-			Ui.WaitFor(SearchDone);
-			Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
-			Assert.Equal(5, File.ReadAllLines(CacheFile).Length);
+				Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel1"));
+				Ui.WaitFor(SearchDone);
+				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+				Assert.Equal(5, File.ReadAllLines(CacheFile).Length);
+			});
 		}
 
 		[Fact]
 		public void CacheOlderThanTenMinutes_IsIgnored()
 		{
-			WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
-			File.SetLastWriteTime(CacheFile, DateTime.Now.AddMinutes(-11));
-			OpenAndWaitForSearch();
-			Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+			Ui.Run(() =>
+			{
+				WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
+				File.SetLastWriteTime(CacheFile, DateTime.Now.AddMinutes(-11));
+				OpenAndWaitForSearch();
+				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+			});
 		}
 
 		[Fact]
 		public void ColumnClick_SortsAscendingThenDescendingThenByAnotherColumn()
 		{
-			OpenAndWaitForSearch();
-			Func<int, string[]> column = c => List.Items.Cast<ListViewItem>().Select(i => i.SubItems[c].Text).ToArray();
+			Ui.Run(() =>
+			{
+				OpenAndWaitForSearch();
+				Func<int, string[]> column = c => List.Items.Cast<ListViewItem>().Select(i => i.SubItems[c].Text).ToArray();
 
-			Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(2));
-			Assert.Equal(new[] { "Alice Adams", "Bob Brown", "Carol Clark", "Sales Team" }, column(2));
-			Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(2));
-			Assert.Equal(new[] { "Sales Team", "Carol Clark", "Bob Brown", "Alice Adams" }, column(2));
-			Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(4));
-			Assert.Equal(new[] { "aadams", "bbrown", "cclark", "SalesTeam" }, column(4));
+				Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(2));
+				Assert.Equal(new[] { "Alice Adams", "Bob Brown", "Carol Clark", "Sales Team" }, column(2));
+				Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(2));
+				Assert.Equal(new[] { "Sales Team", "Carol Clark", "Bob Brown", "Alice Adams" }, column(2));
+				Ui.Raise(List, "OnColumnClick", new ColumnClickEventArgs(4));
+				Assert.Equal(new[] { "aadams", "bbrown", "cclark", "SalesTeam" }, column(4));
+			});
 		}
 
 		[Fact]
 		public void ExportEverything_WritesHeaderAndTabSeparatedRows()
 		{
-			OpenAndWaitForSearch();
-			// Mono cannot shell-open the written file and throws there; the file is written first.
-			Record.Exception(() => Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel2")));
+			Ui.Run(() =>
+			{
+				OpenAndWaitForSearch();
+				// Mono cannot shell-open the written file and throws there; the file is written first.
+				Record.Exception(() => Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel2")));
 
-			string[] lines = File.ReadAllLines(Path.Combine(temp, "O365Export.txt"));
-			Assert.Equal("Class\tOU\tName\tDescription\tSam\tUpn\tEmail\tTarget Address\tMailbox Server\tProxy Addresses\t", lines[0]);
-			Assert.Contains("user\tStaff/Sales\tBob Brown\t \tbbrown\tbbrown@example.com\t \t \t \t \t", lines);
-			Assert.Equal(5, lines.Length);
+				string[] lines = File.ReadAllLines(Path.Combine(temp, "O365Export.txt"));
+				Assert.Equal("Class\tOU\tName\tDescription\tSam\tUpn\tEmail\tTarget Address\tMailbox Server\tProxy Addresses\t", lines[0]);
+				Assert.Contains("user\tStaff/Sales\tBob Brown\t \tbbrown\tbbrown@example.com\t \t \t \t \t", lines);
+				Assert.Equal(5, lines.Length);
+			});
 		}
 
 		[Fact]
 		public void MigrationBatch_WritesUpnAndStrongPasswordForEachSelectedRow()
 		{
-			OpenAndWaitForSearch();
-			foreach (ListViewItem item in List.Items)
-				item.Selected = item.SubItems[4].Text == "aadams" || item.SubItems[4].Text == "cclark";
-			Record.Exception(() => Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel3")));
-
-			string[] lines = File.ReadAllLines(Path.Combine(temp, "O365batch.txt"));
-			Assert.Equal("EmailAddress,Password,ForceChangePassword", lines[0]);
-			Assert.Equal(new[] { "aadams@example.com", "cclark@example.com" }, lines.Skip(1).Select(l => l.Split(',')[0]).OrderBy(u => u));
-			foreach (string line in lines.Skip(1))
+			Ui.Run(() =>
 			{
-				string[] fields = line.Split(',');
-				Assert.Equal(3, fields.Length);
-				PasswordGeneratorTests.AssertStrong(fields[1]);
-				Assert.Equal("false", fields[2]);
-			}
+				OpenAndWaitForSearch();
+				foreach (ListViewItem item in List.Items)
+					item.Selected = item.SubItems[4].Text == "aadams" || item.SubItems[4].Text == "cclark";
+				Record.Exception(() => Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel3")));
+
+				string[] lines = File.ReadAllLines(Path.Combine(temp, "O365batch.txt"));
+				Assert.Equal("EmailAddress,Password,ForceChangePassword", lines[0]);
+				Assert.Equal(new[] { "aadams@example.com", "cclark@example.com" }, lines.Skip(1).Select(l => l.Split(',')[0]).OrderBy(u => u));
+				foreach (string line in lines.Skip(1))
+				{
+					string[] fields = line.Split(',');
+					Assert.Equal(3, fields.Length);
+					PasswordGeneratorTests.AssertStrong(fields[1]);
+					Assert.Equal("false", fields[2]);
+				}
+			});
 		}
 	}
 }

@@ -6,7 +6,7 @@ namespace Office365AdUtil.Tests
 {
 	public class PasswordGeneratorTests
 	{
-		public static void AssertStrong(string password)
+		internal static void AssertStrong(string password)
 		{
 			Assert.Equal(10, password.Length);
 			Assert.Contains(password, char.IsUpper);

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,6 +17,37 @@ namespace Office365AdUtil.Tests
 	/// </summary>
 	static class Ui
 	{
+		static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+
+		static Ui()
+		{
+			Thread uiThread = new Thread(() => { foreach (Action action in uiWork.GetConsumingEnumerable()) action(); });
+			uiThread.IsBackground = true;
+			uiThread.SetApartmentState(ApartmentState.STA);
+			uiThread.Start();
+		}
+
+		/// <summary>
+		/// Runs a test on the one thread that makes every form: Mono's WinForms posts the
+		/// background search's results to the thread that made the first control.
+		/// </summary>
+		public static void Run(Action test)
+		{
+			Exception error = null;
+			using (ManualResetEventSlim done = new ManualResetEventSlim())
+			{
+				uiWork.Add(() =>
+				{
+					try { test(); }
+					catch (Exception e) { error = e; }
+					done.Set();
+				});
+				done.Wait();
+			}
+			if (error != null)
+				ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
 		public static T Field<T>(object form, string name)
 		{
 			return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
@@ -40,7 +74,7 @@ namespace Office365AdUtil.Tests
 			{
 				Assert.True(stopwatch.Elapsed.TotalSeconds < 20, "timed out");
 				Application.DoEvents();
-				System.Threading.Thread.Sleep(20);
+				Thread.Sleep(20);
 			}
 		}
 	}

@@ -10,7 +10,7 @@ namespace Office365AdUtil.Tests
 	public class UpdateUtilTests
 	{
 		[Fact]
-		public void CheckForUpdate_AsksTheSiteForThisProgramsVersionFile()
+		public async Task CheckForUpdate_AsksTheSiteForThisProgramsVersionFile()
 		{
 			TcpListener site = new TcpListener(IPAddress.Loopback, 0);
 			site.Start();
@@ -20,8 +20,8 @@ namespace Office365AdUtil.Tests
 			{
 				new UpdateUtil().CheckForUpdateAsync();
 				Task<TcpClient> accept = site.AcceptTcpClientAsync();
-				Assert.True(accept.Wait(10000), "no request");
-				using (TcpClient client = accept.Result)
+				Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));
+				using (TcpClient client = await accept)
 				{
 					NetworkStream stream = client.GetStream();
 					string request = new StreamReader(stream).ReadLine();
