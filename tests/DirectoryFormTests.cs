@@ -50,6 +50,11 @@ namespace Office365AdUtil.Tests
 		}
 
 		// The search's completion handler puts the wait cursor back.
+		string[] SortedRows()
+		{
+			return Rows().OrderBy(r => r, StringComparer.Ordinal).ToArray();
+		}
+
 		bool SearchDone()
 		{
 			return form.Cursor == Cursors.Default;
@@ -62,9 +67,11 @@ namespace Office365AdUtil.Tests
 			Ui.WaitFor(SearchDone);
 		}
 
-		void WriteCache(string row)
+		// One cached row, not in the directory, ending in the trailing tab that DoWork writes.
+		void WriteCache()
 		{
-			File.WriteAllText(CacheFile, Root + Environment.NewLine + row + "\t" + Environment.NewLine);
+			string row = "ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t\t";
+			File.WriteAllText(CacheFile, Root + Environment.NewLine + row + Environment.NewLine);
 		}
 
 		[Fact]
@@ -75,7 +82,7 @@ namespace Office365AdUtil.Tests
 				OpenAndWaitForSearch();
 
 				Assert.Equal("4 items found.", Status);
-				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+				Assert.Equal(Seeded, SortedRows());
 				Assert.Equal(Root, form.Text);
 				ListViewItem alice = List.Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "Alice Adams");
 				Assert.Equal("ldap://localhost:3389/cn=Alice Adams,ou=Staff,dc=example,dc=com", alice.Tag);
@@ -90,14 +97,14 @@ namespace Office365AdUtil.Tests
 		{
 			Ui.Run(() =>
 			{
-				WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
+				WriteCache();
 				form = new DirectoryForm();
 				Assert.Equal(new[] { "user||Cached||cached|cached@example.com||||" }, Rows());
 				Assert.Equal("1 items, cached 0 minutes ago.", Status);
 
 				Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel1"));
 				Ui.WaitFor(SearchDone);
-				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+				Assert.Equal(Seeded, SortedRows());
 				Assert.Equal(5, File.ReadAllLines(CacheFile).Length);
 			});
 		}
@@ -107,10 +114,10 @@ namespace Office365AdUtil.Tests
 		{
 			Ui.Run(() =>
 			{
-				WriteCache("ldap://x/cn=Cached,dc=example,dc=com\tuser\t\tCached\t\tcached\tcached@example.com\t\t\t\t");
+				WriteCache();
 				File.SetLastWriteTime(CacheFile, DateTime.Now.AddMinutes(-11));
 				OpenAndWaitForSearch();
-				Assert.Equal(Seeded, Rows().OrderBy(r => r, StringComparer.Ordinal));
+				Assert.Equal(Seeded, SortedRows());
 			});
 		}
 
