@@ -257,7 +257,11 @@ namespace Office365AdUtil
 				sb.Append(Environment.NewLine);
 			}
 			try { System.IO.File.WriteAllText(exportFile, sb.ToString()); }
-			catch { }
+			catch
+			{
+				MessageBox.Show("Cannot write " + exportFile + ".", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
 			System.IO.FileInfo fileInfo = new System.IO.FileInfo(exportFile);
 			if (fileInfo.Exists)
 			{
@@ -332,7 +336,11 @@ namespace Office365AdUtil
 				content += item.SubItems[5].Text + "," + pwdGenerator.StrongPassword(10) + ",false" + Environment.NewLine;
 			}
 			try { System.IO.File.WriteAllText(batchFile, content); }
-			catch { }
+			catch
+			{
+				MessageBox.Show("Cannot write " + batchFile + ".", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
 			System.IO.FileInfo fileInfo = new System.IO.FileInfo(batchFile);
 			if (fileInfo.Exists)
 			{

@@ -176,5 +176,22 @@ namespace Office365AdUtil.Tests
 				}
 			});
 		}
+
+		[Fact]
+		public void MigrationBatch_WhenTheFileCannotBeWritten_ReportsIt_AndOpensNoEarlierBatch()
+		{
+			Ui.Run(() =>
+			{
+				OpenAndWaitForSearch();
+				List.Items[0].Selected = true;
+				string batchFile = Path.Combine(temp, "O365batch.txt");
+				File.WriteAllText(batchFile, "an earlier batch");
+				using (new FileStream(batchFile, FileMode.Open, FileAccess.Read, FileShare.None))
+				{
+					// Opening the earlier file would throw under Mono, which cannot shell-open it.
+					Assert.Equal("Error", Ui.CloseMessageBox(() => Ui.ClickLink(Ui.Field<LinkLabel>(form, "linkLabel3"))));
+				}
+			});
+		}
 	}
 }

@@ -65,6 +65,31 @@ namespace Office365AdUtil.Tests
 		}
 
 		/// <summary>
+		/// Runs the action and closes the message box that it shows; gives the box's caption, or
+		/// null when none showed.
+		/// </summary>
+		public static string CloseMessageBox(Action action)
+		{
+			string caption = null;
+			using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 })
+			{
+				timer.Tick += (sender, e) =>
+				{
+					foreach (Form open in Application.OpenForms)
+						if (open.Modal)
+						{
+							caption = open.Text;
+							open.Close();
+							return;
+						}
+				};
+				timer.Start();
+				action();
+			}
+			return caption;
+		}
+
+		/// <summary>
 		/// Pumps messages, so the background search can report back, until the condition holds.
 		/// </summary>
 		public static void WaitFor(Func<bool> condition)
