@@ -193,6 +193,9 @@ namespace Office365AdUtil
 					sb.Append(proxyAddresses.Trim() + "\t");
 					sb.AppendLine();
 				} // Next row
+				results.Dispose();
+				directorySearcher.Dispose();
+				directoryEntry.Dispose();
 
 				// Results reach the list only through this file. RunWorkerCompleted reloads it via
 				// LoadCache, so the cache and the view always share one format.
