@@ -160,31 +160,31 @@ namespace Office365AdUtil
 				StringBuilder sb = new StringBuilder();
 				sb.AppendLine(directoryEntry.Path);
 
-				int siteItems = 0;
+				int itemsFound = 0;
 				foreach (SearchResult result in results) // Each group or user
 				{
-					siteItems++;
-					bwSearchAd.ReportProgress(0, siteItems.ToString() + " items found.");
-					DirectoryEntry groupEntry = result.GetDirectoryEntry();
+					itemsFound++;
+					bwSearchAd.ReportProgress(0, itemsFound.ToString() + " items found.");
+					DirectoryEntry entry = result.GetDirectoryEntry();
 					// Refresh to see property changes
-					groupEntry.RefreshCache();
+					entry.RefreshCache();
 
 					// Create row
-					sb.Append(groupEntry.Path + "\t");
-					sb.Append(groupEntry.SchemaClassName + "\t");
-					sb.Append(GetOuString(groupEntry.Path) + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "cn") + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "description") + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "samAccountName") + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "userPrincipalName") + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "mail") + "\t");
+					sb.Append(entry.Path + "\t");
+					sb.Append(entry.SchemaClassName + "\t");
+					sb.Append(GetOuString(entry.Path) + "\t");
+					sb.Append(GetSimpleProperty(entry, "cn") + "\t");
+					sb.Append(GetSimpleProperty(entry, "description") + "\t");
+					sb.Append(GetSimpleProperty(entry, "samAccountName") + "\t");
+					sb.Append(GetSimpleProperty(entry, "userPrincipalName") + "\t");
+					sb.Append(GetSimpleProperty(entry, "mail") + "\t");
 					// The replace is case-sensitive, so a lowercase "smtp:" prefix stays in the
 					// value.
-					sb.Append(GetSimpleProperty(groupEntry, "targetAddress").Replace("SMTP:", "") + "\t");
-					sb.Append(GetSimpleProperty(groupEntry, "homeMDB") + "\t");
+					sb.Append(GetSimpleProperty(entry, "targetAddress").Replace("SMTP:", "") + "\t");
+					sb.Append(GetSimpleProperty(entry, "homeMDB") + "\t");
 
 					String proxyAddresses = "";
-					PropertyValueCollection propertyValues = groupEntry.Properties["proxyAddresses"];
+					PropertyValueCollection propertyValues = entry.Properties["proxyAddresses"];
 					if (propertyValues != null)
 						for (int i = 0; i < propertyValues.Count; i++)
 							if (propertyValues[i].ToString().ToLower().StartsWith("smtp:"))
