@@ -78,8 +78,7 @@ namespace Office365AdUtil
 				// tab. That gives 12 fields, the last one empty.
 				for (int i = 1; i < lines.Length; i++)
 				{
-					string line = lines[i];
-					string[] columns = line.Split('\t');
+					string[] columns = lines[i].Split('\t');
 					if (columns.Length >= 7) // There should be atleast 7 columns to import
 					{
 						ListViewItem item = new ListViewItem();
@@ -225,8 +224,7 @@ namespace Office365AdUtil
 
 		private void bwSearchAd_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
-			string status = (string)e.UserState;
-			lblStatus.Text = status;
+			lblStatus.Text = (string)e.UserState;
 		}
 
 		private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -289,8 +287,7 @@ namespace Office365AdUtil
 			String result = "";
 			if (ldapPath.ToUpper().StartsWith("LDAP://")) // Remove start
 			{
-				String temp = ldapPath.Substring("LDAP://".Length);
-				String[] items = temp.Split(',');
+				String[] items = ldapPath.Substring("LDAP://".Length).Split(',');
 				for (int i = items.Length - 1; i >=0 ; i--)
 					if (items[i].ToUpper().StartsWith("OU="))
 						result += "/" + items[i].Substring("OU=".Length);
