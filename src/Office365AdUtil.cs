@@ -332,8 +332,7 @@ namespace Office365AdUtil
 			string content = "EmailAddress,Password,ForceChangePassword" + Environment.NewLine;
 			foreach (ListViewItem item in listView1.SelectedItems)
 			{
-				// SubItems[5] is the Upn column, given the order LoadCache adds sub-items.
-				content += item.SubItems[5].Text + "," + pwdGenerator.StrongPassword(10) + ",false" + Environment.NewLine;
+				content += item.SubItems[colUpn.Index].Text + "," + pwdGenerator.StrongPassword(10) + ",false" + Environment.NewLine;
 			}
 			try { System.IO.File.WriteAllText(batchFile, content); }
 			catch
