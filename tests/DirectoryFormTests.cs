@@ -7,7 +7,7 @@ using Xunit;
 namespace Office365AdUtil.Tests
 {
 	/// <summary>
-	/// The main window's jobs, against the directory stand-in of stubs/ (stubs/directory.sh).
+	/// What a user does in the main window, against the directory stand-in of stubs/ (stubs/directory.sh).
 	/// </summary>
 	public class DirectoryFormTests : IDisposable
 	{
@@ -49,12 +49,12 @@ namespace Office365AdUtil.Tests
 			return List.Items.Cast<ListViewItem>().Select(Row).ToArray();
 		}
 
-		// The search's completion handler puts the wait cursor back.
 		string[] SortedRows()
 		{
 			return Rows().OrderBy(r => r, StringComparer.Ordinal).ToArray();
 		}
 
+		// The search's completion handler puts the wait cursor back.
 		bool SearchDone()
 		{
 			return form.Cursor == Cursors.Default;
